@@ -41,14 +41,16 @@ static char *utf8(const char16_t *s) {
     return o;
 }
 
+static int blank(char c) { return c == ' ' || c == '\t'; }
+
 /* Splits a command line by the Windows C runtime's rules. */
 static char **split(const char *s) {
     char **argv = calloc(strlen(s) + 2, sizeof *argv), *o = malloc(strlen(s) + 1);
     for (int n = 0;; *o++ = 0) {
-        while (*s == ' ' || *s == '\t') s++;
+        while (blank(*s)) s++;
         if (!*s) return argv;
         argv[n++] = o;
-        for (int quoted = 0; *s && (quoted || (*s != ' ' && *s != '\t'));) {
+        for (int quoted = 0; *s && (quoted || !blank(*s));) {
             size_t b = 0;
             while (*s == '\\') s++, b++;
             if (*s == '"') {
@@ -57,7 +59,7 @@ static char **split(const char *s) {
                 s++;
             } else {
                 while (b) b--, *o++ = '\\';
-                if (*s && (quoted || (*s != ' ' && *s != '\t'))) *o++ = *s++;
+                if (*s && (quoted || !blank(*s))) *o++ = *s++;
             }
         }
     }
