@@ -57,7 +57,7 @@ internal static class WhisperArcConsole {
         // additionally get VT processing enabled.
         IntPtr[] standard = { GetStdHandle(-10), GetStdHandle(-11), GetStdHandle(-12) };
         string[] names = { "stdin", "stdout", "stderr" };
-        var redirected = new System.Collections.Generic.List<string>();
+        var consoleStreams = new System.Collections.Generic.List<string>();
         for (int i = 0; i < standard.Length; i++) {
             SetHandleInformation(standard[i], HandleFlagInherit, HandleFlagInherit);
             int mode;
@@ -67,11 +67,11 @@ internal static class WhisperArcConsole {
                 // VT processing is added only to stdout and stderr; stdin keeps its mode
                 // unchanged.
                 SetConsoleMode(standard[i], mode | (i == 0 ? 0 : VirtualTerminalProcessing));
-                redirected.Add(names[i]);
+                consoleStreams.Add(names[i]);
             }
         }
         // Set before CreateProcessW so the child inherits it through the copied environment block.
-        Environment.SetEnvironmentVariable("WHISPERARC_CONSOLE_STREAMS", string.Join(",", redirected));
+        Environment.SetEnvironmentVariable("WHISPERARC_CONSOLE_STREAMS", string.Join(",", consoleStreams));
         startup.stdInput = standard[0];
         startup.stdOutput = standard[1];
         startup.stdError = standard[2];
